@@ -17,11 +17,15 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using dramevel.nw.nwbc.browser_com.implementation.cookies;
 using dramevel.nw.nwbc.model.api.runtime;
+using dramevel.nw.nwbc.model.engine.api;
+using dramevel.nw.nwbc.model.engine.api.browser;
+using dramevel.nw.nwbc.model.helpers;
+using dramevel.nw.nwbc.model.types;
 using dramevel.nw.nwbc.util.cache;
 using dramevel.nw.nwbc.util.cookiestore;
 using dramevel.nw.nwbc.util.info;
 using dramevel.nw.nwbc.util.trace;
-using static dramevel.nw.nwbc.util.trace.ambit.Ambits;
+using dramevel.nw.nwbc.util.trace.ambit.Ambits;
 using dramevel.nw.nwbc.util.win32;
 using Microsoft.Win32.SafeHandles;
 using mshtml;
@@ -155,6 +159,7 @@ namespace dramevel.nw.nwbc.browser.external
             using (new Footprint<Browser>(null, " for Opener"))
             {
                 _remoteBrowserMonikerName = remoteBrowserMonikerName;
+                _remoteBrowser = (IRemoteBrowser)Marshal.BindToMoniker(_remoteBrowserMonikerName);
                 if (RemoteBrowser != null)
                 {
                     _ui = dispatcher;

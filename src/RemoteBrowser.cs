@@ -3,6 +3,7 @@ using dramevel.nw.nwbc.browser_com.implementation.cookies;
 using dramevel.nw.nwbc.model.engine.api;
 using dramevel.nw.nwbc.model.engine.api.browser;
 using dramevel.nw.nwbc.model.helpers;
+using dramevel.nw.nwbc.model.types;
 using dramevel.nw.nwbc.util.cache;
 using dramevel.nw.nwbc.util.cookiestore;
 using dramevel.nw.nwbc.util.info;

@@ -1,0 +1,9 @@
+namespace dramevel.nw.nwbc.model.types
+{
+    /// <summary>
+    /// Event data of a loaded document.
+    /// </summary>
+    public interface IDomContentLoadedEventArgs
+    {
+    }
+}

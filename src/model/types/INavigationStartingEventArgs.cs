@@ -1,0 +1,9 @@
+namespace dramevel.nw.nwbc.model.types
+{
+    /// <summary>
+    /// Event data of a starting navigation.
+    /// </summary>
+    public interface INavigationStartingEventArgs
+    {
+    }
+}
