@@ -16,7 +16,7 @@ namespace dramevel.nw.nwbc.util.trace
         public static void StartLogging()
         {
             Trace.AutoFlush = true;
-            Write(TraceLevel.Error, null, "Logging started at level " + LogInfrastructure.TraceLevel);
+            Write(TraceLevel.Info, null, "Logging started at level " + LogInfrastructure.TraceLevel);
         }
 
         public static void Verbose(string message)
