@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms.Integration;
 using System.Windows.Input;
@@ -66,7 +67,9 @@ namespace dramevel.nw.nwbc.browser.external
                     hostedWebBrowserCtrl = (IWebBrowserCtrl)Activator.CreateInstance(Type.GetType(args[2], true), args[3]);
                     hwndSource = CreateHwndSource(hostedWebBrowserCtrl);
                     remoteBrowser = new RemoteBrowser(hostedWebBrowserCtrl, hwndSource);
-                    writer.WriteLine(Native.GetMonikerNameForRemotableObject(remoteBrowser));
+                    // Registered from the multithreaded apartment, so that the client's calls and the
+                    // sinks it hands to Advise do not pass through the UI thread's message queue.
+                    writer.WriteLine(Task.Run(() => Native.GetMonikerNameForRemotableObject(remoteBrowser)).GetAwaiter().GetResult());
                 }
                 catch (Exception e)
                 {
