@@ -80,6 +80,11 @@ namespace dramevel.nw.nwbc.browser.external
         /// </summary>
         private static Task _latestCookieStoreUpdate = Task.Run(() => { });
 
+        /// <summary>
+        /// Guards the read and replacement of <see cref="_latestCookieStoreUpdate"/>.
+        /// </summary>
+        private static object _latestCookieStoreUpdateLock = new object();
+
         private IRemoteBrowser _remoteBrowser;
 
         private RemoteBrowserHost _remoteBrowserHost;
@@ -228,8 +233,9 @@ namespace dramevel.nw.nwbc.browser.external
                             {
                                 Log<Browser>.Warn($"Could not bind to outdated cached RemoteBrowser Moniker: {_cachedExternalBrowser.Moniker}");
                             }
-                            outdatedRunningCachedBrowser.Dispose();
+                            outdatedRunningCachedBrowser?.Dispose();
                         }
+                        _cachedExternalBrowser = null;
                     }
                 }
                 if (externalBrowser == null)
@@ -286,6 +292,7 @@ namespace dramevel.nw.nwbc.browser.external
                     hostProcess.StartInfo.UseShellExecute = false;
 
                     hostProcess.Start();
+                    hostProcess.Dispose();
 
                     // Our copy of the client handle is closed right after the start, so the helper
                     // holds the only write end. If it exits without writing, ReadLine then sees
@@ -387,7 +394,10 @@ namespace dramevel.nw.nwbc.browser.external
                 }, _ui);
                 _pulseCheck.Start();
             }
-            _observedInstances.Add(this);
+            lock (_observedInstances)
+            {
+                _observedInstances.Add(this);
+            }
         }
 
         /// <summary>
@@ -912,7 +922,7 @@ namespace dramevel.nw.nwbc.browser.external
             "EPCM_ExtProcessWrapper.prototype.relaxDocumentDomain = function() { this.epcm.relaxDocumentDomain();}\n" +
             "EPCM_ExtProcessWrapper.prototype.getGlobalHistory = function() { return this.epcm.getGlobalHistory();}\n" +
             "EPCM_ExtProcessWrapper.prototype.raiseEvent = function(nameSpace,  name,  parameters,  sourceId,  bReturnResult,  pReturnResult) { this.epcm.raiseEvent(nameSpace,  name,  parameters,  sourceId,  bReturnResult,  pReturnResult);}\n" +
-            "EPCM_ExtProcessWrapper.prototype.RaiseHistoricalEventRaiseHistoricalEvent = function(nameSpace,  name) { this.epcm.RaiseHistoricalEvent(nameSpace,  name);}\n" +
+            "EPCM_ExtProcessWrapper.prototype.RaiseHistoricalEvent = function(nameSpace,  name) { this.epcm.RaiseHistoricalEvent(nameSpace,  name);}\n" +
             "EPCM_ExtProcessWrapper.prototype.raiseEventLocal = function(nameSpace, name, parameters, sourceId, pReturnResult) { this.epcm.raiseEventLocal(nameSpace, name, parameters, sourceId, pReturnResult);}\n" +
             "EPCM_ExtProcessWrapper.prototype.unsubscribeEvent = function(nameSpace, name, eventListenerId) { this.epcm.unsubscribeEvent(nameSpace, name, eventListenerId);}\n" +
             "EPCM_ExtProcessWrapper.prototype.raiseOpenerEvent = function(nameSpace, name, parameters, sourceId) { this.epcm.raiseOpenerEvent(nameSpace, name, parameters, sourceId);}\n" +
@@ -1159,7 +1169,7 @@ namespace dramevel.nw.nwbc.browser.external
                 });
                 if (args.NewWebBrowserCtrl is ExternalWebBrowserCtrl)
                 {
-                    nativeBrowserMonikerName = ((ExternalWebBrowserCtrl)args.NewWebBrowserCtrl).RemoteBrowser.NativeBrowserMonikerName;
+                    nativeBrowserMonikerName = ((ExternalWebBrowserCtrl)args.NewWebBrowserCtrl).RemoteBrowser?.NativeBrowserMonikerName;
                     args.NewWebBrowserCtrl = null;
                 }
             }
@@ -1238,11 +1248,14 @@ namespace dramevel.nw.nwbc.browser.external
         /// </summary>
         public void OnResourceDownloaded(IResourceDownloadEventArgs args)
         {
-            _latestCookieStoreUpdate = _latestCookieStoreUpdate.ContinueWith((previousTask) =>
+            lock (_latestCookieStoreUpdateLock)
             {
-                CookieHandler.Instance.OnExternalResponse(CookieHandler.Instance.GetInternalCookieStore().ID, args.Url, args.Headers);
-                ResourceDownloaded?.Invoke(this, args);
-            });
+                _latestCookieStoreUpdate = _latestCookieStoreUpdate.ContinueWith((previousTask) =>
+                {
+                    CookieHandler.Instance.OnExternalResponse(CookieHandler.Instance.GetInternalCookieStore().ID, args.Url, args.Headers);
+                    ResourceDownloaded?.Invoke(this, args);
+                });
+            }
         }
 
         public void OnResourceDownloadStarting(IResourceDownloadEventArgs args)
@@ -1277,9 +1290,10 @@ namespace dramevel.nw.nwbc.browser.external
                 return false;
             }
             bool registered = false;
+            ExternalWebBrowserCtrl existingFrame;
             lock (_namedInstances)
             {
-                if (!_namedInstances.ContainsKey(navData.TargetFrameName))
+                if (!_namedInstances.TryGetValue(navData.TargetFrameName, out existingFrame))
                 {
                     _targetFrameName = navData.TargetFrameName;
                     _namedInstances.Add(_targetFrameName, this);
@@ -1290,7 +1304,6 @@ namespace dramevel.nw.nwbc.browser.external
             {
                 return false;
             }
-            ExternalWebBrowserCtrl existingFrame = _namedInstances[navData.TargetFrameName];
             existingFrame.Stop();
             existingFrame.Navigate(navData);
             if (NavigationFailed != null)

@@ -649,7 +649,8 @@ namespace dramevel.nw.nwbc.browser.external
                 {
                     _openerMonikerName = value;
                     // A new opener wrapper is created only when the moniker actually changes; the
-                    // previous opener is not disposed here.
+                    // previous wrapper is disposed, which releases its event connection.
+                    (_hostedWebBrowserCtrl.Opener as ExternalWebBrowserCtrl)?.Dispose();
                     _hostedWebBrowserCtrl.Opener = new ExternalWebBrowserCtrl(_openerMonikerName, _dispatcher);
                 }
             }
@@ -1004,10 +1005,9 @@ namespace dramevel.nw.nwbc.browser.external
         }
 
         /// <summary>
-        /// Although the name suggests otherwise, this is true when no challenge is currently being
-        /// counted.
+        /// True while at least one challenge is being counted.
         /// </summary>
-        public bool IsRequestingBasicAuthenticationCredentials => _runningBasicAuthenticationChallenges == 0;
+        public bool IsRequestingBasicAuthenticationCredentials => _runningBasicAuthenticationChallenges > 0;
 
         #endregion
 
