@@ -1,4 +1,3 @@
-using dramevel.nw.nwbc.browser.external;
 using System.Runtime.InteropServices;
 
 namespace dramevel.nw.nwbc.browser.external
@@ -36,13 +35,9 @@ namespace dramevel.nw.nwbc.browser.external
         }
 
         /// <summary>
-
         /// Initializes a new instance of the <see cref="ExternalControlWrapper"/> class.
-
         /// </summary>
-
         /// <param name="controlMonikerName">Name of the control moniker.</param>
-
         public ExternalControlWrapper(string controlMonikerName)
         {
             // The name is stored as given; it is not checked here, so a bad name fails only when
