@@ -1,4 +1,3 @@
-using dramevel.nw.nwbc.browser.external;
 using dramevel.nw.nwbc.browser_com.implementation.cookies;
 using dramevel.nw.nwbc.model.engine.api;
 using dramevel.nw.nwbc.model.engine.api.browser;
@@ -70,7 +69,7 @@ namespace dramevel.nw.nwbc.browser.external
         /// <summary>
         /// The dispatcher to dispatch calls on the browser instance.
         /// </summary>
-        System.Windows.Threading.Dispatcher _dispatcher = null;
+        Dispatcher _dispatcher = null;
 
         /// <summary>
         /// Moniker name of opener.
