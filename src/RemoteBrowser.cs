@@ -443,9 +443,7 @@ namespace dramevel.nw.nwbc.browser.external
 
                 // The delay is not tied to how long the prompt stays open; the counter is always
                 // lowered 1500 ms later, whatever the outcome.
-                Task delayTask = Task.Delay(1500);
-
-                delayTask.ContinueWith(delegate (Task previousTask)
+                Task.Delay(1500).ContinueWith(delegate (Task previousTask)
                 {
                     // The continuation runs on a thread-pool thread, so the decrement takes the
                     // same lock as the increment.
